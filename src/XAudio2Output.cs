@@ -22,8 +22,8 @@ namespace Keppi
             {
                 if (m_voice != null)
                 {
-                    return m_playedBuffers * Decoder.FrameLength +
-                        (m_voice.State.SamplesPlayed / Decoder.SampleRate);
+                    // The voice counts every sample it has played since Play started it.
+                    return m_voice.State.SamplesPlayed / Decoder.SampleRate;
                 }
                 else
                 {
@@ -39,7 +39,6 @@ namespace Keppi
         private SourceVoice m_voice;
         private SortedList<int, DataStream> m_buffers = new SortedList<int, DataStream>();
         private int m_sentBuffers;
-        private int m_playedBuffers;
         private DynamicSizeRingBuffer<SampleSet> m_masterBuffer;
         private float m_sampleRate;
 
@@ -63,7 +62,6 @@ namespace Keppi
             var format = new WaveFormat((int) m_sampleRate, 2);
             m_voice = new SourceVoice(m_device, format);
             m_sentBuffers = 0;
-            m_playedBuffers = 0;
             for (int i = 0; i < NUM_BUFFERS; i++)
             {
                 FillBufferInternal();
@@ -114,7 +112,6 @@ namespace Keppi
                     && Decoder.SampleRate == m_sampleRate)
             {
                 FillBufferInternal();
-                ++m_playedBuffers;
             }
         }
 

@@ -1,0 +1,10 @@
+namespace Keppi
+{
+    public enum PlaybackState
+    {
+        NotStarted,
+        Playing,
+        Paused,
+        Stopped
+    }
+}

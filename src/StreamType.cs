@@ -1,0 +1,8 @@
+namespace Keppi
+{
+    public enum StreamType
+    {
+        LocalFile,
+        Network
+    }
+}
