@@ -63,7 +63,7 @@ namespace SharpDX.MediaFoundation
                     if (tag == "fmt ")
                     {
                         byte[] format = reader.ReadBytes((int)size);
-                        if (BitConverter.ToUInt16(format, 0) != 1 || BitConverter.ToUInt16(format, 14) != 16)
+                        if (format.Length < 16 || BitConverter.ToUInt16(format, 0) != 1 || BitConverter.ToUInt16(format, 14) != 16)
                         {
                             throw Unsupported();
                         }

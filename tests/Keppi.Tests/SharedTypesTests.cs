@@ -26,6 +26,16 @@ namespace Keppi.Tests
         }
     }
 
+    public class TranslationStringsTests
+    {
+        [Fact]
+        public void ResolvesTheKeysThatErrorsUse()
+        {
+            Assert.Equal("This URL is not supported by this application", Util.Resources.GetString("UnsupportedWebsite"));
+            Assert.Equal("Error", TranslationStrings.Error);
+        }
+    }
+
     public class DynamicSizeRingBufferTests
     {
         private static DynamicSizeRingBuffer<int> Wrapped()
