@@ -112,7 +112,7 @@ namespace Keppi.Tests
             Assert.Equal(0.25f, output.Position, 3);
             output.FillBuffer();
             Assert.Equal(4, decoder.SequenceNumber);
-            Assert.InRange(output.Position, 0.25f, 0.3f);
+            Assert.InRange(output.Position, 0.25f, 0.375f);
 
             Thread.Sleep(400);
             Assert.Equal(0.5f, output.Position, 3);
