@@ -3,6 +3,7 @@
 // files (RIFF "fmt ", "data", and a LIST/INFO/INAM title); anything else fails with
 // SharpDXException, as Media Foundation fails on a format it has no handler for.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using SharpDX.Mathematics.Interop;
@@ -48,7 +49,7 @@ namespace SharpDX.MediaFoundation
 
     public class MediaAttributes : IDisposable
     {
-        private readonly System.Collections.Generic.Dictionary<Guid, object> m_items = new System.Collections.Generic.Dictionary<Guid, object>();
+        private readonly Dictionary<Guid, object> m_items = new Dictionary<Guid, object>();
 
         public void Set<T>(Guid guidKey, T value)
         {
