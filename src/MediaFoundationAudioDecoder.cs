@@ -182,7 +182,7 @@ namespace Keppi
             return sample;
         }
 
-        private uint CalculateBufferSize()
+        internal uint CalculateBufferSize()
         {
             // The cast truncates before doubling: 0.125 × 44100 = 5512.5 gives 5512 frames, so
             // 11024 shorts.

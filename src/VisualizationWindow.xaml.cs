@@ -254,9 +254,9 @@ namespace Keppi
 
         /// <summary>
         /// The track ends once the decoder has reached the end of the file and the output has played
-        /// all it was sent. A block holds FrameLength × SampleRate frames cut to a whole number (5512
-        /// at 44100 Hz), so what was sent is counted in those frames; a millisecond absorbs the float
-        /// rounding of Position.
+        /// all it was sent. A block holds the decoder's buffer size in shorts, two per frame, which is
+        /// FrameLength × SampleRate cut to a whole number (5512 frames at 44100 Hz), so what was sent
+        /// is counted in those frames; a millisecond absorbs the float rounding of Position.
         /// </summary>
         private void CheckTrackEnd(object sender, EventArgs e)
         {
@@ -264,7 +264,7 @@ namespace Keppi
             {
                 return;
             }
-            double sentSeconds = m_decoder.SequenceNumber * Math.Floor(m_decoder.FrameLength * m_decoder.SampleRate) / m_decoder.SampleRate;
+            double sentSeconds = m_decoder.SequenceNumber * (m_decoder.CalculateBufferSize() / 2) / (double)m_decoder.SampleRate;
             if (m_output.Position >= sentSeconds - 0.001)
             {
                 PlayNextTrack();
