@@ -80,6 +80,10 @@ namespace Keppi
         {
             // The source reader came from the demuxer and is not disposed here.
             UncompressedAudioFormat.Dispose();
+            if (m_previousSamples != null)
+            {
+                m_previousSamples.Dispose();
+            }
             base.Dispose();
         }
 

@@ -79,6 +79,11 @@ namespace Keppi
                 m_voice.DestroyVoice();
                 m_voice = null;
             }
+            foreach (DataStream stream in m_buffers.Values)
+            {
+                stream.Dispose();
+            }
+            m_buffers.Clear();
 
             State = PlaybackState.Stopped;
         }
