@@ -47,8 +47,8 @@ namespace Keppi
                 // In Windows 8.1, a non-client-client area is taken up by the window title, which is not
                 // managed by us, but the OS. Therefore, we should not include the height of the window title into our scaling computations
                 
-                var clientAreaHeight = (int) (Height - scaleFactor * TITLE_BAR_HEIGHT);
-                return scaleFactor * (clientAreaHeight + TITLE_BAR_HEIGHT);
+                var clientAreaHeight = (int) (Height - TITLE_BAR_HEIGHT);
+                return scaleFactor * clientAreaHeight + TITLE_BAR_HEIGHT;
             }
         }
         

@@ -31,7 +31,10 @@ namespace Keppi
         {
             for (int i = 0; i < count; i++)
             {
-                list[targetIndex + i] = list[sourceIndex + i];
+                // A target after the source is copied from the end, so an overlapping source is
+                // read before it is overwritten.
+                int j = targetIndex > sourceIndex ? count - 1 - i : i;
+                list[targetIndex + j] = list[sourceIndex + j];
             }
         }
 
@@ -76,6 +79,10 @@ namespace Keppi
             } catch (UnauthorizedAccessException)
             {
                 // File is read-only
+                return false;
+            } catch (IOException)
+            {
+                // File is missing or held open by another process without write sharing
                 return false;
             }
         }

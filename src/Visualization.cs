@@ -59,6 +59,9 @@ namespace Keppi
         private static extern uint DragQueryFile(IntPtr hDrop, uint iFile,
             StringBuilder buffer, uint cch);
 
+        [DllImport("shell32.dll")]
+        private static extern void DragFinish(IntPtr hDrop);
+
         [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
         private static extern int StrCmpLogicalW(string psz1, string psz2);
 
@@ -118,6 +121,11 @@ namespace Keppi
             // Sizes are cut to whole pixels; the refresh rate sets how far ahead Render draws.
             m_size = new Size2((int)ActualWidth, (int)ActualHeight);
             m_displayRefreshRate = Util.GetRefreshRate();
+            // A resize before Loaded may already have built a device.
+            if (m_device != null)
+            {
+                ReleaseDirectXDevice();
+            }
             try
             {
                 SetupDirectXDevice();
@@ -165,9 +173,9 @@ namespace Keppi
             m_device = new Device(m_direct3D, gpu, DeviceType.Hardware, this.Handle,
                 CreateFlags.HardwareVertexProcessing | CreateFlags.FpuPreserve, presentParameters);
 
-            // One 20-byte vertex per pixel column, 16 bytes of position and 4 of colour: an
-            // 800-pixel width needs 16000 bytes.
-            m_vertexBuffer = new VertexBuffer(m_device, 20 * m_size.Width, Usage.WriteOnly,
+            // One 20-byte vertex per pixel column, 16 bytes of position and 4 of colour, and one
+            // more for the end of Render's flat line: an 800-pixel width needs 16020 bytes.
+            m_vertexBuffer = new VertexBuffer(m_device, 20 * (m_size.Width + 1), Usage.WriteOnly,
                 VertexFormat.None, Pool.Managed);
 
             // PositionTransformed takes X and Y as screen pixels, so no matrices are set; these
@@ -190,17 +198,17 @@ namespace Keppi
         private void ReleaseDirectXDevice()
         {
             CompositionTarget.Rendering -= Render;
-            m_vertexBuffer.Dispose();
+            m_vertexBuffer?.Dispose();
             m_vertexBuffer = null;
-            m_vertexDeclaration.Dispose();
+            m_vertexDeclaration?.Dispose();
             m_vertexDeclaration = null;
             m_device.Dispose();
             m_device = null;
         }
 
         /// <summary>
-        /// Runs on the UI thread; a failure while creating the device leaves m_device null, so the
-        /// retry loop tries again a second later.
+        /// Runs on the UI thread; a failure releases what was built and leaves m_device null, so
+        /// the retry loop tries again a second later.
         /// </summary>
         private void DoResetLostDirectXDevice(bool restartPlayback)
         {
@@ -216,6 +224,10 @@ namespace Keppi
             catch (SharpDXException)
             {
                 // That didn't work; try next time
+                if (m_device != null)
+                {
+                    ReleaseDirectXDevice();
+                }
             }
         }
 
@@ -240,6 +252,8 @@ namespace Keppi
                     Dispatcher.Invoke(() => DoResetLostDirectXDevice(wasPlaying));
                 }
             });
+            // A background thread does not keep the process alive once the window has closed.
+            resetThread.IsBackground = true;
             resetThread.Start();
         }
 
@@ -400,6 +414,7 @@ namespace Keppi
                 DragQueryFile(hDrop, i, pathBuffer, (uint) pathBuffer.Capacity);
                 filePaths[i] = pathBuffer.ToString();
             }
+            DragFinish(hDrop);
             
             // Logical order compares digit runs by value, so "track2" sorts before "track10".
             Array.Sort(filePaths, StrCmpLogicalW);

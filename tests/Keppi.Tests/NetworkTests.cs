@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using Keppi.Network;
 using SharpDX.MediaFoundation;
@@ -81,6 +82,18 @@ namespace Keppi.Tests
 
             m_server.Add("LATEST_VERSION", "text/plain", Encoding.ASCII.GetBytes(installed.ToString()));
             Assert.False(YoutubeDlUpdater.FindUpdate(out installed, out latest));
+        }
+
+        [Fact]
+        public void TakesAFileHeldOpenByAnotherAsNotWritable()
+        {
+            string path = Path.GetTempFileName();
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.False(Util.IsWritable(path));
+            }
+            Assert.True(Util.IsWritable(path));
+            File.Delete(path);
         }
     }
 }

@@ -76,6 +76,14 @@ namespace Keppi.Tests
             wrapped.PopMultiple(3);
             Assert.Equal(0, wrapped.Count);
         }
+
+        [Fact]
+        public void CopyWithinKeepsAnOverlappingSource()
+        {
+            var items = new List<int> { 1, 2, 3, 4 };
+            Util.CopyWithin(items, 0, 1, 3);
+            Assert.Equal(new[] { 1, 1, 2, 3 }, items);
+        }
     }
 
     public class MediaFormatTests
