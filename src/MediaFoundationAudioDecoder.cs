@@ -171,7 +171,7 @@ namespace Keppi
             {
                 // Every read failure ends decoding as if the file had ended. Only an Unexpected
                 // result also shows a message.
-                if (e.ResultCode == (SharpDX.Result)ResultCode.Unexpected)
+                if (e.ResultCode == ResultCode.Unexpected)
                 {
                     Util.ShowError("UnexpectedError");
                 }

@@ -27,7 +27,7 @@ namespace Keppi
             var monitorDPI = Util.GetMonitorDPI(helper.Handle);
             // A 144 DPI monitor under a 96 DPI system gives 1.5; equal DPIs give 1 and leave the
             // size unchanged.
-            var scaleFactor = (float) monitorDPI / systemDPI;
+            var scaleFactor = monitorDPI / systemDPI;
                         
             Width *= scaleFactor;
             Height = ChooseHeight(scaleFactor);

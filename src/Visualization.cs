@@ -264,7 +264,7 @@ namespace Keppi
                 return;
             }
 
-            m_device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, (RawColorBGRA) BACKGROUND_COLOR, 1.0f, 0);
+            m_device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, BACKGROUND_COLOR, 1.0f, 0);
             m_device.BeginScene();
 
             // The audio output is topped up from the render loop, once per frame.
@@ -310,7 +310,7 @@ namespace Keppi
                 }
 
                 Vertex vertex = new Vertex();
-                vertex.Color = (ColorBGRA) LINE_COLOR;
+                vertex.Color = LINE_COLOR;
                 vertex.Position.Z = 0.5f;
                 vertex.Position.W = 1.0f;
                 var vertexData = m_vertexBuffer.Lock(0, 0, LockFlags.None);
