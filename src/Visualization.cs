@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using SharpDX;
 using SharpDX.Direct3D9;
-using SharpDX.Mathematics.Interop;
 
 namespace Keppi
 {
