@@ -19,7 +19,7 @@ namespace Keppi
         private SourceReader m_sourceReader;
         private DynamicSizeRingBuffer<SampleSet> m_buffer = null;
         private Sample m_previousSamples = null;
-        private uint m_unusedSamplesInPreviousSampleSet = 0;
+        private uint m_unusedSamplesInPreviousSamples = 0;
 
         private float m_sampleRate = 0;
 
@@ -93,12 +93,12 @@ namespace Keppi
             SampleSet sampleSet = new SampleSet(new short[CalculateBufferSize()], m_trackNumber, SequenceNumber++);
             int samplesToDecode = sampleSet.Length;
 
-            if (m_unusedSamplesInPreviousSampleSet > 0)
+            if (m_unusedSamplesInPreviousSamples > 0)
             {
                 // A frame is 4 bytes, so a previous sample of 1152 frames with 200 unused skips
                 // the first 952. If the leftover alone fills the block, the loop below is skipped
                 // and the rest is carried again.
-                int skipSamples = (int)(m_previousSamples.TotalLength / 4 - m_unusedSamplesInPreviousSampleSet);
+                int skipSamples = (int)(m_previousSamples.TotalLength / 4 - m_unusedSamplesInPreviousSamples);
                 samplesToDecode = CopyAudio(m_previousSamples, skipSamples, new ArrayView<short>(sampleSet.Samples, 0));
             }
 
@@ -126,7 +126,7 @@ namespace Keppi
 
             // A negative CopyAudio result is the number of frames the last sample had beyond what
             // was needed. The next block starts with them. Zero means an exact fit.
-            m_unusedSamplesInPreviousSampleSet = (uint)-samplesToDecode;
+            m_unusedSamplesInPreviousSamples = (uint)-samplesToDecode;
 
             m_buffer.Push(sampleSet);
             return sampleSet;
@@ -143,7 +143,7 @@ namespace Keppi
                 m_previousSamples.Dispose();
             }
             // Dropping the carried frames keeps audio from before the seek out of the next block.
-            m_unusedSamplesInPreviousSampleSet = 0;
+            m_unusedSamplesInPreviousSamples = 0;
         }
 
         public static void InitializeMediaFoundation()

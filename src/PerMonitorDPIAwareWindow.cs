@@ -19,10 +19,10 @@ namespace Keppi
             var helper = new WindowInteropHelper(this);
 
             // See: https://msdn.microsoft.com/en-us/library/ms633512(v=vs.85).aspx
-            float presentationSourceDPI = (float) PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.M11;
+            float presentationSourceScale = (float) PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.M11;
             // M11 is the source's DPI scale relative to 96, so a scale of 1.25 gives a system DPI
             // of 120.
-            float systemDPI = 96.0f * presentationSourceDPI;
+            float systemDPI = 96.0f * presentationSourceScale;
 
             var monitorDPI = Util.GetMonitorDPI(helper.Handle);
             // A 144 DPI monitor under a 96 DPI system gives 1.5; equal DPIs give 1 and leave the

@@ -27,11 +27,11 @@ namespace Keppi
             }
         }
 
-        public SampleSet(short[] samples, int trackId, int id)
+        public SampleSet(short[] samples, int trackNumber, int sequenceNumber)
         {
             Samples = samples;
-            TrackNumber = trackId;
-            SequenceNumber = id;
+            TrackNumber = trackNumber;
+            SequenceNumber = sequenceNumber;
         }
 
         public short GetLeftSample(int index)

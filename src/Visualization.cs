@@ -368,10 +368,10 @@ namespace Keppi
 
                 // Bytes written divided by the 20-byte stride give the vertex count; a line strip
                 // of n vertices has n - 1 segments, so 800 vertices give 799.
-                var numberOfDrawnFrames = (int)vertexData.Position / 20 - 1;
+                var numberOfLineSegments = (int)vertexData.Position / 20 - 1;
                 m_vertexBuffer.Unlock();
                 m_device.SetStreamSource(0, m_vertexBuffer, 0, 20);
-                m_device.DrawPrimitives(PrimitiveType.LineStrip, 0, numberOfDrawnFrames);
+                m_device.DrawPrimitives(PrimitiveType.LineStrip, 0, numberOfLineSegments);
             }
 
             m_device.EndScene();
