@@ -82,8 +82,7 @@ namespace Keppi
             // An unset APPDATA variable gives null here, and the DirectoryInfo constructor throws.
             DirectoryInfo appData = new DirectoryInfo(Environment.GetEnvironmentVariable("APPDATA"));
             DirectoryInfo keppiDir = appData.CreateSubdirectory("Keppi");
-            FileInfo filepath = new FileInfo(String.Format("{0}\\{1}", keppiDir, FILENAME));
-            return new FileStream(filepath.ToString(), FileMode.OpenOrCreate, FileAccess.ReadWrite);
+            return new FileStream(String.Format("{0}\\{1}", keppiDir, FILENAME), FileMode.OpenOrCreate, FileAccess.ReadWrite);
         }
 
         /// <summary>
